@@ -1,11 +1,32 @@
 using ILNumerics.Core;
 using ILNumerics.Sys;
+using System;
 using System.Threading;
 
 namespace ILNumerics.Algorithms
 {
     unsafe partial class ILQuickSort
     {
+        /// <summary>
+        /// Top of this thread's explicit stack of pending ranges, -1 when it is empty. Thread-static,
+        /// because the caller and every pool worker sort their own ranges at the same time.
+        /// </summary>
+        [ThreadStatic]
+        static int s_quickSortStackPos;
+
+        /// <summary>
+        /// This thread's explicit stack: hi, then lo, of each pending range. The workers create it
+        /// lazily, so a thread that never pushes a range never allocates it.
+        /// </summary>
+        [ThreadStatic]
+        static int[] s_quickSortStackMT;
+
+        /// <summary>
+        /// Workers still sorting, the calling thread included. Shared by all threads, so that the
+        /// entry point can wait until it drops to zero.
+        /// </summary>
+        static int s_threadCount;
+
         /// <summary>
         /// Sorts the strided elements vec[lo], vec[lo+inc], ..., vec[hi] in descending order, in
         /// place. hi must itself lie on the stride and the values must not be NaN. Larger parts may
@@ -858,6 +879,357 @@ namespace ILNumerics.Algorithms
         }
 
         /// <summary>
+        /// Ascending sort of a strided ulong range that moves the entries of vecIdx along with their
+        /// values, as the double version does. The indices stay double.
+        /// </summary>
+        static unsafe void QuickSortAscIDX_ITMT_noNaN(ulong* vec, double* vecIdx, int lo, int hi, int inc)
+        {
+            WaitCallback callBack1 = null;
+            WaitCallback callBack2 = null;
+            s_quickSortStackPos = -1;
+            while (true)
+            {
+                if ((hi - lo) < Settings.s_minimumQuicksortLength * inc)
+                {
+                    // insertion sort for smaller arrays. Expected to perform faster 
+                    // than continue recursive process
+                    for (int i = lo + inc; i <= hi; i += inc)
+                    {
+                        var v = vec[i]; var vi = vecIdx[i];
+                        int j;
+                        for (j = i - inc; j >= lo; j -= inc)
+                        {
+                            ulong JMinus1 = vec[j];
+                            if (JMinus1 <= v)
+                                break;
+                            vec[j + inc] = JMinus1; vecIdx[j + inc] = vecIdx[j];
+                        }
+                        vec[j + inc] = v; vecIdx[j + inc] = vi;
+                    }
+                    if (s_quickSortStackPos < 0)
+                        return;
+                    lo = s_quickSortStackMT[s_quickSortStackPos--];
+                    hi = s_quickSortStackMT[s_quickSortStackPos--];
+                }
+                else
+                {
+                    int lo_mid = lo + ((hi - lo) / inc / 2 * inc);
+                    ulong swap; double swapIdx;
+                    ulong A_lo = vec[lo]; ulong A_lo_mid = vec[lo_mid]; ulong A_hi = vec[hi];
+                    double A_Idx_lo = vecIdx[lo]; double A_Idx_lo_mid = vecIdx[lo_mid]; double A_Idx_hi = vecIdx[hi];
+                    vec[lo_mid] = vec[lo + inc]; vecIdx[lo_mid] = vecIdx[lo + inc];
+                    if (A_lo > A_lo_mid)
+                    {
+                        if (A_lo > A_hi)
+                        {
+                            if (A_hi > A_lo_mid)
+                            {
+                                vec[hi] = A_lo;
+                                vec[lo] = A_lo_mid;
+                                vec[lo + inc] = A_hi;
+                                vecIdx[hi] = A_Idx_lo;
+                                vecIdx[lo] = A_Idx_lo_mid;
+                                vecIdx[lo + inc] = A_Idx_hi;
+                            }
+                            else
+                            {
+                                vec[hi] = A_lo;
+                                vec[lo] = A_hi;
+                                vec[lo + inc] = A_lo_mid;
+                                vecIdx[hi] = A_Idx_lo;
+                                vecIdx[lo] = A_Idx_hi;
+                                vecIdx[lo + inc] = A_Idx_lo_mid;
+                            }
+                        }
+                        else
+                        {
+                            vec[lo] = A_lo_mid;
+                            vec[lo + inc] = A_lo;
+                            vecIdx[lo] = A_Idx_lo_mid;
+                            vecIdx[lo + inc] = A_Idx_lo;
+                        }
+                    }
+                    else if (A_lo_mid > A_hi)
+                    {
+                        vec[hi] = A_lo_mid;
+                        vecIdx[hi] = A_Idx_lo_mid;
+                        if (A_hi > A_lo)
+                        {
+                            vec[lo + inc] = A_hi; vecIdx[lo + inc] = A_Idx_hi;
+                        }
+                        else
+                        {
+                            vec[lo + inc] = A_lo; vec[lo] = A_hi;
+                            vecIdx[lo + inc] = A_Idx_lo; vecIdx[lo] = A_Idx_hi;
+                        }
+                    }
+                    else
+                    {
+                        vec[lo + inc] = A_lo_mid; vecIdx[lo + inc] = A_Idx_lo_mid;
+                    }
+
+                    ulong* pv_left = vec + lo + inc, pv_right = vec + hi;
+                    double* pv_leftIdx = vecIdx + lo + inc, pv_rightIdx = vecIdx + hi;
+                    ulong pivotVal = *pv_left;
+                    double pivotIdx = *pv_leftIdx;
+
+                    while (true)
+                    {
+                        pv_left += inc; pv_leftIdx += inc;
+                        if (*pv_left >= pivotVal)
+                        {
+                            do { pv_right -= inc; pv_rightIdx -= inc; }
+                            while (*pv_right > pivotVal);
+
+                            if (pv_right < pv_left)
+                                break;
+
+                            swap = *pv_left;
+                            *pv_left = *pv_right;
+                            *pv_right = swap;
+
+                            swapIdx = *pv_leftIdx;
+                            *pv_leftIdx = *pv_rightIdx;
+                            *pv_rightIdx = swapIdx;
+                        }
+                    }
+                    // move pivot 
+                    vec[lo + inc] = *pv_right; *pv_right = pivotVal;
+                    vecIdx[lo + inc] = *pv_rightIdx; *pv_rightIdx = pivotIdx;
+
+                    int le = (int)(pv_left - vec), re = (int)(pv_right - vec);
+                    if ((hi - le + inc) < (re - lo))
+                    {
+                        if (s_threadCount < 100 && (re - lo) / inc > Settings.s_minParallelElement2Count)
+                        {
+                            // parallelism...
+                            Interlocked.Increment(ref s_threadCount);
+                            ILQuickSortQueueItemData item;
+                            item.lo = le; item.hi = hi;
+                            if (callBack1 == null)
+                                callBack1 = o =>
+                                {
+                                    ILQuickSortQueueItemData data = (ILQuickSortQueueItemData)o;
+                                    ILQuickSort.QuickSortAscIDX_ITMT_noNaN(vec, vecIdx, data.lo, data.hi, inc);
+                                    Interlocked.Decrement(ref s_threadCount);
+                                };
+                            ThreadPool.QueueUserWorkItem(callBack1, item);
+                        }
+                        else
+                        {
+                            if (s_quickSortStackMT == null)
+                                s_quickSortStackMT = new int[100];
+                            s_quickSortStackMT[++s_quickSortStackPos] = hi;
+                            s_quickSortStackMT[++s_quickSortStackPos] = le;
+                        }
+                        hi = re - inc;
+                    }
+                    else
+                    {
+                        if (s_threadCount < 100 && (hi - le + inc) / inc > Settings.s_minParallelElement2Count)
+                        {
+                            // parallelism...
+                            Interlocked.Increment(ref s_threadCount);
+                            ILQuickSortQueueItemData item;
+                            item.lo = lo; item.hi = re - inc;
+                            if (callBack2 == null)
+                                callBack2 = o =>
+                                {
+                                    ILQuickSortQueueItemData data = (ILQuickSortQueueItemData)o;
+                                    ILQuickSort.QuickSortAscIDX_ITMT_noNaN(vec, vecIdx, data.lo, data.hi, inc);
+                                    Interlocked.Decrement(ref s_threadCount);
+                                };
+                            ThreadPool.QueueUserWorkItem(callBack2, item);
+                        }
+                        else
+                        {
+                            if (s_quickSortStackMT == null)
+                                s_quickSortStackMT = new int[100];
+                            s_quickSortStackMT[++s_quickSortStackPos] = re - inc;
+                            s_quickSortStackMT[++s_quickSortStackPos] = lo;
+                        }
+                        lo = le;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Descending counterpart of the ulong QuickSortAscIDX_ITMT_noNaN.
+        /// </summary>
+        static unsafe void QuickSortDescIDX_ITMT_noNaN(ulong* vec, double* vecIdx, int lo, int hi, int inc)
+        {
+            WaitCallback callBack1 = null;
+            WaitCallback callBack2 = null;
+            s_quickSortStackPos = -1;
+            while (true)
+            {
+                if ((hi - lo) < Settings.s_minimumQuicksortLength * inc)
+                {
+                    // insertion sort for smaller arrays. Expected to perform faster 
+                    // than continue recursive process
+                    for (int i = lo + inc; i <= hi; i += inc)
+                    {
+                        var v = vec[i]; var vi = vecIdx[i];
+                        int j;
+                        for (j = i - inc; j >= lo; j -= inc)
+                        {
+                            ulong JMinus1 = vec[j];
+                            if (JMinus1 >= v)
+                                break;
+                            vec[j + inc] = JMinus1; vecIdx[j + inc] = vecIdx[j];
+                        }
+                        vec[j + inc] = v; vecIdx[j + inc] = vi;
+                    }
+                    if (s_quickSortStackPos < 0)
+                        return;
+                    lo = s_quickSortStackMT[s_quickSortStackPos--];
+                    hi = s_quickSortStackMT[s_quickSortStackPos--];
+                }
+                else
+                {
+                    int lo_mid = lo + ((hi - lo) / inc / 2 * inc);
+                    ulong swap; double swapIdx;
+                    ulong A_lo = vec[lo]; ulong A_lo_mid = vec[lo_mid]; ulong A_hi = vec[hi];
+                    double A_Idx_lo = vecIdx[lo]; double A_Idx_lo_mid = vecIdx[lo_mid]; double A_Idx_hi = vecIdx[hi];
+                    vec[lo_mid] = vec[lo + inc]; vecIdx[lo_mid] = vecIdx[lo + inc];
+                    if (A_lo < A_lo_mid)
+                    {
+                        if (A_lo < A_hi)
+                        {
+                            if (A_hi < A_lo_mid)
+                            {
+                                vec[hi] = A_lo;
+                                vec[lo] = A_lo_mid;
+                                vec[lo + inc] = A_hi;
+                                vecIdx[hi] = A_Idx_lo;
+                                vecIdx[lo] = A_Idx_lo_mid;
+                                vecIdx[lo + inc] = A_Idx_hi;
+                            }
+                            else
+                            {
+                                vec[hi] = A_lo;
+                                vec[lo] = A_hi;
+                                vec[lo + inc] = A_lo_mid;
+                                vecIdx[hi] = A_Idx_lo;
+                                vecIdx[lo] = A_Idx_hi;
+                                vecIdx[lo + inc] = A_Idx_lo_mid;
+                            }
+                        }
+                        else
+                        {
+                            vec[lo] = A_lo_mid;
+                            vec[lo + inc] = A_lo;
+                            vecIdx[lo] = A_Idx_lo_mid;
+                            vecIdx[lo + inc] = A_Idx_lo;
+                        }
+                    }
+                    else if (A_lo_mid < A_hi)
+                    {
+                        vec[hi] = A_lo_mid;
+                        vecIdx[hi] = A_Idx_lo_mid;
+                        if (A_hi < A_lo)
+                        {
+                            vec[lo + inc] = A_hi; vecIdx[lo + inc] = A_Idx_hi;
+                        }
+                        else
+                        {
+                            vec[lo + inc] = A_lo; vec[lo] = A_hi;
+                            vecIdx[lo + inc] = A_Idx_lo; vecIdx[lo] = A_Idx_hi;
+                        }
+                    }
+                    else
+                    {
+                        vec[lo + inc] = A_lo_mid; vecIdx[lo + inc] = A_Idx_lo_mid;
+                    }
+
+                    ulong* pv_left = vec + lo + inc, pv_right = vec + hi;
+                    double* pv_leftIdx = vecIdx + lo + inc, pv_rightIdx = vecIdx + hi;
+                    ulong pivotVal = *pv_left;
+                    double pivotIdx = *pv_leftIdx;
+
+                    while (true)
+                    {
+                        pv_left += inc; pv_leftIdx += inc;
+                        if (*pv_left <= pivotVal)
+                        {
+                            do { pv_right -= inc; pv_rightIdx -= inc; }
+                            while (*pv_right < pivotVal); // the stopper for >= is the pivot at lo+inc
+
+                            if (pv_right < pv_left)
+                                break;
+
+                            swap = *pv_left;
+                            *pv_left = *pv_right;
+                            *pv_right = swap;
+
+                            swapIdx = *pv_leftIdx;
+                            *pv_leftIdx = *pv_rightIdx;
+                            *pv_rightIdx = swapIdx;
+                        }
+                    }
+                    // move pivot 
+                    vec[lo + inc] = *pv_right; *pv_right = pivotVal;
+                    vecIdx[lo + inc] = *pv_rightIdx; *pv_rightIdx = pivotIdx;
+
+                    int le = (int)(pv_left - vec), re = (int)(pv_right - vec);
+                    if ((hi - le + inc) < (re - lo))
+                    {
+                        if (s_threadCount < 100 && (re - lo) / inc > Settings.s_minParallelElement2Count)
+                        {
+                            // parallelism...
+                            Interlocked.Increment(ref s_threadCount);
+                            ILQuickSortQueueItemData item;
+                            item.lo = le; item.hi = hi;
+                            if (callBack1 == null)
+                                callBack1 = o =>
+                                {
+                                    ILQuickSortQueueItemData data = (ILQuickSortQueueItemData)o;
+                                    ILQuickSort.QuickSortDescIDX_ITMT_noNaN(vec, vecIdx, data.lo, data.hi, inc);
+                                    Interlocked.Decrement(ref s_threadCount);
+                                };
+                            ThreadPool.QueueUserWorkItem(callBack1, item);
+                        }
+                        else
+                        {
+                            if (s_quickSortStackMT == null)
+                                s_quickSortStackMT = new int[100];
+                            s_quickSortStackMT[++s_quickSortStackPos] = hi;
+                            s_quickSortStackMT[++s_quickSortStackPos] = le;
+                        }
+                        hi = re - inc;
+                    }
+                    else
+                    {
+                        if (s_threadCount < 100 && (hi - le + inc) / inc > Settings.s_minParallelElement2Count)
+                        {
+                            // parallelism...
+                            Interlocked.Increment(ref s_threadCount);
+                            ILQuickSortQueueItemData item;
+                            item.lo = lo; item.hi = re - inc;
+                            if (callBack2 == null)
+                                callBack2 = o =>
+                                {
+                                    ILQuickSortQueueItemData data = (ILQuickSortQueueItemData)o;
+                                    ILQuickSort.QuickSortDescIDX_ITMT_noNaN(vec, vecIdx, data.lo, data.hi, inc);
+                                    Interlocked.Decrement(ref s_threadCount);
+                                };
+                            ThreadPool.QueueUserWorkItem(callBack2, item);
+                        }
+                        else
+                        {
+                            if (s_quickSortStackMT == null)
+                                s_quickSortStackMT = new int[100];
+                            s_quickSortStackMT[++s_quickSortStackPos] = re - inc;
+                            s_quickSortStackMT[++s_quickSortStackPos] = lo;
+                        }
+                        lo = le;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Sorts in place and returns only after every worker has finished. hi is the offset of the
         /// last element to sort and must lie on the stride from lo.
         /// </summary>
@@ -872,13 +1244,13 @@ namespace ILNumerics.Algorithms
                 // finished worker removes one.
                 s_threadCount = 1;
                 QuickSortAsc_ITMT_noNaN(vec, lo, hi, inc);
+                // Remove the caller's own count. The counter reaches zero only after all queued work
+                // items have finished.
+                Interlocked.Decrement(ref s_threadCount);
+                // Busy-waits with spinning and yielding, because no wait handle is kept for the queued
+                // items.
+                SpinWait.SpinUntil(() => s_threadCount <= 0);
             }
-            // Remove the caller's own count. The counter reaches zero only after all queued work
-            // items have finished.
-            Interlocked.Decrement(ref s_threadCount);
-            // Busy-waits with spinning and yielding, because no wait handle is kept for the queued
-            // items.
-            SpinWait.SpinUntil(() => s_threadCount <= 0);
         }
 
         /// <summary>
@@ -892,9 +1264,9 @@ namespace ILNumerics.Algorithms
             {
                 s_threadCount = 1;
                 QuickSortDesc_ITMT_noNaN(vec, lo, hi, inc);
+                Interlocked.Decrement(ref s_threadCount);
+                SpinWait.SpinUntil(() => s_threadCount <= 0);
             }
-            Interlocked.Decrement(ref s_threadCount);
-            SpinWait.SpinUntil(() => s_threadCount <= 0);
         }
 
         /// <summary>
@@ -914,9 +1286,9 @@ namespace ILNumerics.Algorithms
                 {
                     s_threadCount = 1;
                     QuickSortAscIDX_ITMT_noNaN(vec, vecIDX, lo, hi, inc);
+                    Interlocked.Decrement(ref s_threadCount);
+                    SpinWait.SpinUntil(() => s_threadCount <= 0);
                 }
-            Interlocked.Decrement(ref s_threadCount);
-            SpinWait.SpinUntil(() => s_threadCount <= 0);
         }
 
         /// <summary>
@@ -936,9 +1308,66 @@ namespace ILNumerics.Algorithms
                     // it to 1.
                     Interlocked.Increment(ref s_threadCount);
                     QuickSortDescIDX_ITMT_noNaN(vec, vecIDX, lo, hi, inc);
+                    Interlocked.Decrement(ref s_threadCount);
+                    SpinWait.SpinUntil(() => s_threadCount <= 0);
                 }
-            Interlocked.Decrement(ref s_threadCount);
-            SpinWait.SpinUntil(() => s_threadCount <= 0);
+        }
+
+        /// <summary>
+        /// Descending sort of a double array, with the waiting rule of QuickSortAscMT. The values
+        /// must hold no NaN.
+        /// </summary>
+        public static unsafe void QuickSortDescMT(double[] vecP, int lo, int hi, int inc)
+        {
+            if (vecP.Length < 2) //already sorted
+                return;
+            fixed (double* vec = vecP)
+            {
+                s_threadCount = 1;
+                QuickSortDesc_ITMT_noNaN(vec, lo, hi, inc);
+                Interlocked.Decrement(ref s_threadCount);
+                SpinWait.SpinUntil(() => s_threadCount <= 0);
+            }
+        }
+
+        /// <summary>
+        /// Double counterpart of the ulong QuickSortAscIDXMT. The values must hold no NaN.
+        /// </summary>
+        public static unsafe void QuickSortAscIDXMT(double[] vecP, double[] idxP, int lo, int hi, int inc)
+        {
+            if (vecP.Length < 2) //already sorted
+                return;
+            // make sure the pool is large enough to store the 
+            // quicksort stack for safe (recursive) execution
+            ILMemoryPool.Pool.New<int>(Settings.s_maxSafeQuicksortRecursionDepth * 2);
+            fixed (double* vecIDX = idxP)
+                fixed (double* vec = vecP)
+                {
+                    s_threadCount = 1;
+                    QuickSortAscIDX_ITMT_noNaN(vec, vecIDX, lo, hi, inc);
+                    Interlocked.Decrement(ref s_threadCount);
+                    SpinWait.SpinUntil(() => s_threadCount <= 0);
+                }
+        }
+
+        /// <summary>
+        /// Double counterpart of the ulong QuickSortDescIDXMT. The values must hold no NaN.
+        /// </summary>
+        public static unsafe void QuickSortDescIDXMT(double[] vecP, double[] idxP, int lo, int hi, int inc)
+        {
+            if (vecP.Length < 2) //already sorted
+                return;
+            // make sure the pool is large enough to store the 
+            // quicksort stack for safe (recursive) execution
+            ILMemoryPool.Pool.New<int>(Settings.s_maxSafeQuicksortRecursionDepth * 2);
+            fixed (double* vecIDX = idxP)
+                fixed (double* vec = vecP)
+                {
+                    Interlocked.Increment(ref s_threadCount);
+                    QuickSortDescIDX_ITMT_noNaN(vec, vecIDX, lo, hi, inc);
+                    Interlocked.Decrement(ref s_threadCount);
+                    SpinWait.SpinUntil(() => s_threadCount <= 0);
+                }
         }
 
     }
